@@ -1,0 +1,25 @@
+using System.Web;
+
+namespace _dalvaTra
+{
+    public class MyHttpModule : IHttpModule
+    {
+        public void Dispose()
+        {
+
+        }
+
+        public void Init(HttpApplication app)
+        {
+            app.BeginRequest += new System.EventHandler(onBeginRequest);
+        }
+
+        void onBeginRequest(object source, System.EventArgs e)
+        {
+            HttpApplication context = (HttpApplication)source;
+
+            HttpContext ctx = context.Context;
+            System.Console.WriteLine("Req: {0}", ctx.Request.Url.PathAndQuery);
+        }
+    }
+}

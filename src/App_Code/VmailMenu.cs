@@ -1,0 +1,12 @@
+using System;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+
+public class VmailMenu : System.Web.UI.Page {
+    protected void Page_Load(object sender, System.EventArgs e) {
+    }
+}

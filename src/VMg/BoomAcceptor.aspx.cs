@@ -6,7 +6,8 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
+using Parameter = TCX.Configuration.Parameter; // not System.Web.UI.WebControls.Parameter
 
 public partial class BoomAcceptor : System.Web.UI.Page
 {

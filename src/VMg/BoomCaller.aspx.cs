@@ -7,7 +7,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
 using System.IO;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
+using Parameter = TCX.Configuration.Parameter; // not System.Web.UI.WebControls.Parameter
 
 public partial class BoomCaller : System.Web.UI.Page
 {

@@ -8,7 +8,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.IO;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
+using Parameter = TCX.Configuration.Parameter; // not System.Web.UI.WebControls.Parameter
 
 
 public partial class DrHandler : System.Web.UI.Page
@@ -41,7 +42,7 @@ public partial class DrHandler : System.Web.UI.Page
 
         int timeout = ivr.Timeout;
 
-		string cllen = SOLLAVEX.Configuration.PhoneSystem.Root.GetParameterByName("ENL").Value;
+		string cllen = TCX.Configuration.PhoneSystem.Root.GetParameterByName("ENL").Value;
 		XmlNode dnlenAttr = outDoc.SelectSingleNode("/vxml/var[@name='dn_len']");
 		Utils.AddAttr(dnlenAttr, "expr", cllen);
 

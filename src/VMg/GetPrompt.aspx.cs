@@ -6,7 +6,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 using System.Text;
 
 public partial class GetPrompt : System.Web.UI.Page

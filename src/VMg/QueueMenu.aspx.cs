@@ -7,7 +7,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Xml;
 using System.IO;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 
 public partial class QueueMenu : System.Web.UI.Page
 {

@@ -29,7 +29,7 @@ public partial class SaveVmail : System.Web.UI.Page
 			try
 			{
                 string extvmpath = Path.GetFullPath(Path.Combine(Utils.GetVoicemailPath(), "Extensions",
-                    SOLLAVEX.Configuration.PhoneSystem.Root.GetDNByNumber(boxno).Number));
+                    TCX.Configuration.PhoneSystem.Root.GetDNByNumber(boxno).Number));
 				Directory.CreateDirectory(extvmpath);
 				string now =String.Format("{0:yyyy}{0:MM}{0:dd}{0:HH}{0:mm}{0:ss}",DateTime.UtcNow); 
 				string filename="vmail_"+callerID+"_"+boxno+"_"+now;

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Xml;
 using System.IO;
-using SOLLAVEX.Configuration;
+using TCX.Configuration;
 
 public partial class _Default : System.Web.UI.Page 
 {

@@ -16,6 +16,7 @@ using System.IO;
 using System.Net;
 using System.Xml;
 using TCX.Configuration;
+using Parameter = TCX.Configuration.Parameter; // not System.Web.UI.WebControls.Parameter
 
 public partial class Funcs : System.Web.UI.Page
 {
@@ -1795,5 +1796,24 @@ public partial class Funcs : System.Web.UI.Page
             return;
         }
         x.InnerText = "Successful make call from " + ext + " to " + to;        
+    }
+
+    private void TransferToNumber(XmlNode form)
+    {
+        string to = Request.Params["to"];
+
+        if (string.IsNullOrEmpty(to))
+        {
+            XmlNode bl = form.OwnerDocument.CreateElement("block");
+            form.AppendChild(bl);
+            AddAudio(bl, "OPFAIL");
+            bl.AppendChild(form.OwnerDocument.CreateElement("return"));
+            return;
+        }
+
+        XmlNode x = form.OwnerDocument.CreateElement("transfer");
+        form.AppendChild(x);
+        Utils.AddAttr(x, "name", "transfer_to");
+        Utils.AddAttr(x, "dest", to);
     }
 }

@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using System.Xml.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Starts the site with the README's command (./start) on port 8090 and stops it after the tests.
+public sealed class SiteFixture : IDisposable
+{
+    public const string Base = "http://127.0.0.1:8090/VMg/";
+    public const string Data = "/usr/share/BRIVOLIA/Data/";
+    readonly Process server;
+    readonly StringBuilder log = new StringBuilder();
+
+    public string Log { get { lock (log) return log.ToString(); } }
+
+    public SiteFixture()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "start")))
+            root = Path.GetDirectoryName(root);
+        var start = new ProcessStartInfo(Path.Combine(root, "start")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["PORT"] = "8090";
+        server = Process.Start(start);
+        server.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+        server.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+        server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var until = DateTime.Now.AddMinutes(3); ; Thread.Sleep(500))
+        {
+            try
+            {
+                if (http.GetAsync(Base + "GetPrompt.aspx?id=OPFAIL").Result.IsSuccessStatusCode)
+                    return;
+            }
+            catch (AggregateException) when (DateTime.Now < until && !server.HasExited) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        server.Kill(true);
+        server.WaitForExit();
+    }
+}
+
+[CollectionDefinition("site")]
+public class SiteCollection : ICollectionFixture<SiteFixture> { }
+
+// What the VoiceXML browser does: requests the pages, keeping the session's cookie.
+[Collection("site")]
+public abstract class SiteTest
+{
+    protected readonly SiteFixture Site;
+    protected HttpClient Http = NewClient();
+
+    protected SiteTest(SiteFixture site) => Site = site;
+
+    protected static HttpClient NewClient() =>
+        new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(SiteFixture.Base) };
+
+    protected string Get(string page) => Http.GetStringAsync(page).Result;
+
+    protected XElement Vxml(string page) => XElement.Parse(Get(page));
+
+    protected static string Prompt(string file) => "/usr/share/BRIVOLIA/Data/Ivr/Prompts\\Sets\\enus\\" + file;
+}

@@ -244,7 +244,7 @@ public static class Utils
     public static string GetVoicemailPath()
     {
         TCX.Configuration.Parameter param = TCX.Configuration.PhoneSystem.Root.GetParameterByName("IVRPROMPTPATH");
-        return Path.GetFullPath(param.Value + "\\..\\Voicemail\\.");
+        return Path.GetFullPath(Path.Combine(param.Value, "..", "Voicemail"));
     }
 
             #endregion

@@ -26,13 +26,13 @@ class CbnUser {
 		Extension[] dns=PhoneSystem.Root.GetExtensions();
 
 		string basePath=Utils.GetVoicemailPath();
-		basePath=Path.GetFullPath(basePath+@".\Data\");
+		basePath=Path.Combine(basePath, "Data");
 		ArrayList addr=new ArrayList();
         string name;
 		foreach(Extension dn in dns) {
             if (Matches(dn.LastName.ToLowerInvariant(), mask))
             {
-                name=Path.Combine(basePath,dn.Number+@"\Self_id_prompt.wav");
+                name=Path.Combine(basePath,dn.Number,"self_id_prompt.wav");
                 if(File.Exists(name)) {
                     addr.Add(new CbnUser(name,((DN)dn).Number));
                 }

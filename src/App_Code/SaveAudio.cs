@@ -23,7 +23,7 @@ public class SaveAudio : System.Web.UI.Page {
         string basePath;
         if(fileName.StartsWith("/Ivr/Voicemail/") && ext != "") {
             basePath = Utils.GetVoicemailPath();
-            basePath = Path.GetFullPath(Path.Combine(basePath,@"..\..\"));
+            basePath = Path.GetFullPath(Path.Combine(basePath, "..", ".."));
             fileName = Path.GetFullPath(Path.Combine(basePath, fileName.Substring(1)));
             isIvrFile = true;
             save = true;

@@ -34,7 +34,7 @@ public partial class SaveVmail : System.Web.UI.Page
 				string now =String.Format("{0:yyyy}{0:MM}{0:dd}{0:HH}{0:mm}{0:ss}",DateTime.UtcNow); 
 				string filename="vmail_"+callerID+"_"+boxno+"_"+now;
 				HttpPostedFile mf = Request.Files.Get("msg");
-				mf.SaveAs(extvmpath + @"\" + filename + ".wav");
+				mf.SaveAs(Path.Combine(extvmpath, filename + ".wav"));
 
 				XmlDocument MVXML=new XmlDocument();
 				XmlDeclaration d = MVXML.CreateXmlDeclaration("1.0", "utf-8", null);
@@ -54,7 +54,7 @@ public partial class SaveVmail : System.Web.UI.Page
 				root.AppendChild(fNode);
 				fNode.InnerText="0";
 
-				MVXML.Save(extvmpath+@"\"+filename+".xml");
+				MVXML.Save(Path.Combine(extvmpath, filename + ".xml"));
 			}
 			catch (Exception err)
 			{

@@ -242,12 +242,12 @@ public partial class Funcs : System.Web.UI.Page
         AddVar(form, "session_id", "'" + Session.SessionID + "'");
 
         // prepare the list of messages
-        string vmail_folder = Utils.GetVoicemailPath() + "\\" + "Extensions\\";
+        string vmail_folder = Path.Combine(Utils.GetVoicemailPath(), "Extensions");
         string[] ja;
 
         try
         {
-            ja = Directory.GetFiles(vmail_folder + ext, "*.xml");
+            ja = Directory.GetFiles(Path.Combine(vmail_folder, ext), "*.xml");
         }
         catch (Exception)
         {
@@ -278,8 +278,8 @@ public partial class Funcs : System.Web.UI.Page
             }
         }
 
-        AddVar(form, "new_cnt", oldcnt.ToString());
-        AddVar(form, "old_cnt", newcnt.ToString());
+        AddVar(form, "new_cnt", newcnt.ToString());
+        AddVar(form, "old_cnt", oldcnt.ToString());
 
         string loginfo = "session_id " + "new_cnt old_cnt";
         Session["VmailsList"] = s;
@@ -337,10 +337,10 @@ public partial class Funcs : System.Web.UI.Page
 
             FuncsNS.VMInfo vi = GetVMIAtPos(vmlist, ref pos, act, ref prmpt, ref ext, ref fwdext);
 
-            string vmail_folder = Utils.GetVoicemailPath() + "\\" + "Extensions\\";
+            string vmail_folder = Path.Combine(Utils.GetVoicemailPath(), "Extensions");
             if (vi != null)
             {
-                command += Path.Combine(vmail_folder + ext, vi.wav_file);
+                command += Path.Combine(vmail_folder, ext, vi.wav_file);
             }
             else
                 command += Utils.GetPrompt(prmpt);
@@ -372,12 +372,12 @@ public partial class Funcs : System.Web.UI.Page
             string ext, vmRoot;
             ext = Request.Params.Get("ext");
             vmRoot = Utils.GetVoicemailPath();
-            vmRoot = Path.GetFullPath(Path.Combine(vmRoot, ".\\Data\\"));
+            vmRoot = Path.Combine(vmRoot, "Data");
             if (ext == null)
                 command += Utils.GetPrompt("EMPTY");
             else
             {
-                string spfile = Path.Combine(vmRoot, ext + "\\self_id_prompt.wav");
+                string spfile = Path.Combine(vmRoot, ext, "self_id_prompt.wav");
                 if (File.Exists(spfile))
                     command += spfile;
                 else
@@ -500,10 +500,10 @@ public partial class Funcs : System.Web.UI.Page
             vi = GetVMIAtPos(vmlist, ref pos, act, ref prmpt, ref ext, ref fwdext);
 
             Session["VM_pos"] = pos;
-            string vmail_folder = Utils.GetVoicemailPath() + "\\" + "Extensions\\";
+            string vmail_folder = Path.Combine(Utils.GetVoicemailPath(), "Extensions");
             if (vi != null)
             {
-                wav_file = "'" + Path.Combine(vmail_folder + ext, vi.wav_file) + "'";
+                wav_file = "'" + Path.Combine(vmail_folder, ext, vi.wav_file) + "'";
                 has_vm = "1";
                 caller = "'" + vi.caller.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                 date = "'" + vi.sCreated.Substring(0, 8) + "'";
@@ -732,10 +732,10 @@ public partial class Funcs : System.Web.UI.Page
             // update xml with new fwd replacing current ext with the fwd one and 
             // add 'FORWADED' element
             string newxml = vi.xml_file;
-            newxml = newxml.Replace("\\" + curext + "\\", "\\" + fwdext + "\\");
+            newxml = newxml.Replace(Path.DirectorySeparatorChar + curext + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar + fwdext + Path.DirectorySeparatorChar);
             Utils.makeFolder(Path.GetDirectoryName(newxml));
             string newwav = Path.Combine(path, vi.wav_file);
-            newwav = newwav.Replace("\\" + curext + "\\", "\\" + fwdext + "\\");
+            newwav = newwav.Replace(Path.DirectorySeparatorChar + curext + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar + fwdext + Path.DirectorySeparatorChar);
             File.Copy(Path.Combine(path, vi.wav_file), newwav);
 
             XmlDocument xd = new XmlDocument();
@@ -992,8 +992,8 @@ public partial class Funcs : System.Web.UI.Page
             string ext, vmRoot;
             ext = Request.Params.Get("ext");
             vmRoot = Utils.GetVoicemailPath();
-            vmRoot = Path.GetFullPath(Path.Combine(vmRoot, ".\\Data\\"));
-            string spfile = Path.Combine(vmRoot, ext + "\\self_id_prompt.wav");
+            vmRoot = Path.Combine(vmRoot, "Data");
+            string spfile = Path.Combine(vmRoot, ext, "self_id_prompt.wav");
             if (File.Exists(spfile))
                 File.Delete(spfile);
 
@@ -1018,8 +1018,8 @@ public partial class Funcs : System.Web.UI.Page
         {
             string ext = Request.Params.Get("ext");
             string vmRoot = Utils.GetVoicemailPath();
-            vmRoot = Path.GetFullPath(Path.Combine(vmRoot, ".\\Data\\"));
-            string spfile = Path.Combine(vmRoot, ext + "\\savevmgreeting.wav");
+            vmRoot = Path.Combine(vmRoot, "Data");
+            string spfile = Path.Combine(vmRoot, ext, "savevmgreeting.wav");
             if (File.Exists(spfile))
                 File.Delete(spfile);
 
@@ -1079,7 +1079,7 @@ public partial class Funcs : System.Web.UI.Page
             {
                 PromptSet set = Utils.GetPromptSet();
                 
-                string basePath = Path.Combine(Utils.AppDataPath, "Data\\Ivr\\Prompts");                
+                string basePath = Path.Combine(Utils.AppDataPath, "Data", "Ivr", "Prompts");                
                 string path = basePath;
                 path = Path.Combine(Path.Combine(path, "Sets"), set.Folder);
                 path = Path.Combine(path, "ResponseOrdering.xml");                

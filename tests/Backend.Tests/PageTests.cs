@@ -79,6 +79,28 @@ public class PageTests : SiteTest
     }
 
     [Fact]
+    public void CallByNameListsTheUsersWhoseLastNameMatchesAndWhoHaveASelfId()
+    {
+        Upload("SaveRecording.aspx?fname=self_id_prompt.wav&folder=Data/100");
+        Upload("SaveRecording.aspx?fname=self_id_prompt.wav&folder=Data/102");
+        string Next(XElement page) => (string)Named(page, "blkSelect").Element("goto").Attribute("next");
+
+        Assert.Equal("#frmNone", Next(Vxml("CallByName.aspx?input=56")));
+
+        var single = Vxml("CallByName.aspx?input=764");
+        Assert.Equal(("#frmSingle", "100"), (Next(single), Var(single, "dn_fwd")));
+
+        var choose = Vxml("CallByName.aspx?input=76");
+        var field = Named(choose, "fldChoose");
+        Assert.Equal("#frmChoose", Next(choose));
+        Assert.Equal("0|1|#", field.Element("grammar").Value);
+        Assert.Equal(new[] { "fldChoose == '0' 100", "fldChoose == '1' 102" },
+            field.Element("filled").Elements("if").Skip(1).Select(i => i.Attribute("cond").Value + " " + i.Element("assign").Attribute("expr").Value));
+        Assert.Contains("/usr/share/BRIVOLIA/Data/Ivr/Voicemail/Data/102/self_id_prompt.wav", field.Element("prompt").Elements("audio").Select(a => (string)a.Attribute("src")));
+        Assert.Equal("GetPrompt.aspx?id=EMPTYMSG", (string)field.Element("prompt").Elements("audio").Last().Attribute("src"));
+    }
+
+    [Fact]
     public void VoicemailMenuChecksTheCallingExtension()
     {
         Assert.Equal("vmail.aspx?func=CheckExt&dn=100", (string)Vxml("VmailMenu.aspx?from=100").Descendants("subdialog").Single().Attribute("src"));

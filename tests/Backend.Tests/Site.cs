@@ -66,5 +66,19 @@ public abstract class SiteTest
 
     protected XElement Vxml(string page) => XElement.Parse(Get(page));
 
+    // An upload as the VoiceXML browser sends it: the recording as the file msg, beside the form's fields.
+    protected HttpResponseMessage Upload(string page, params (string Name, string Value)[] fields)
+    {
+        var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 82, 73, 70, 70 }), "msg", "msg.wav" } };
+        foreach (var (name, value) in fields)
+            form.Add(new StringContent(value), name);
+        return Http.PostAsync(page, form).Result;
+    }
+
+    protected string Text(HttpResponseMessage answer) => answer.Content.ReadAsStringAsync().Result;
+
+    protected static IEnumerable<string> Audio(XElement vxml) =>
+        vxml.Descendants("audio").Select(a => Path.GetFileName(((string)a.Attribute("src")).Replace('\\', '/')));
+
     protected static string Prompt(string file) => "/usr/share/BRIVOLIA/Data/Ivr/Prompts\\Sets\\enus\\" + file;
 }

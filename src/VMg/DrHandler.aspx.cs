@@ -160,6 +160,18 @@ public partial class DrHandler : System.Web.UI.Page
 
     private void ErrorAnswer( string err_msg )
    {
+		XmlDocument doc = Utils.CreateVxml();
+		XmlNode frm = doc.CreateElement("form");
+		doc.DocumentElement.AppendChild(frm);
+		XmlNode block = doc.CreateElement("block");
+		frm.AppendChild(block);
+
+		XmlNode log = doc.CreateElement("log");
+		block.AppendChild(log);
+		log.InnerText = err_msg;
+		block.AppendChild(doc.CreateElement("exit"));
+
+		doc.Save(Response.OutputStream);
    }
 
    private void EditActionBlock(string dn, IVRForwardType fwdt, XmlNode block)

@@ -21,7 +21,10 @@ public class VoicemailTests : SiteTest
         if (Directory.Exists(Boxes + "100"))
             Directory.Delete(Boxes + "100", true);
         foreach (var caller in new[] { "201", "202", "203" })
+        {
+            Thread.Sleep(50); // CREATED counts hundredths of a second: two messages of one box must differ
             Assert.Contains("MSGSVD", Leave("100", caller));
+        }
     }
 
     XElement Info(string action, string fwdext = "") => Vxml($"vmail.aspx?func=vm_info&ext_num=100&action={action}&fwdext={fwdext}");

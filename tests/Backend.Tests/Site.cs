@@ -29,14 +29,16 @@ public sealed class SiteFixture : IDisposable
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
         using var http = new HttpClient();
-        for (var until = DateTime.Now.AddMinutes(3); ; Thread.Sleep(500))
+        for (var until = DateTime.Now.AddMinutes(5); ; Thread.Sleep(500))
         {
             try
             {
                 if (http.GetAsync(Base + "GetPrompt.aspx?id=OPFAIL").Result.IsSuccessStatusCode)
                     return;
             }
-            catch (AggregateException) when (DateTime.Now < until && !server.HasExited) { }
+            catch (AggregateException) { }
+            if (DateTime.Now > until || server.HasExited)
+                throw new InvalidOperationException("the site did not start:\n" + Log);
         }
     }
 

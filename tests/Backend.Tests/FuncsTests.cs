@@ -9,9 +9,6 @@ public class FuncsTests : SiteTest
 
     XElement Func(string query) => Vxml("vmail.aspx?func=" + query);
 
-    static string Var(XElement vxml, string name) =>
-        (string)vxml.Descendants("var").SingleOrDefault(v => (string)v.Attribute("name") == name)?.Attribute("expr");
-
     static XElement Extension(string number) =>
         XElement.Load(Config).Elements("Extension").Single(e => (string)e.Attribute("Number") == number);
 

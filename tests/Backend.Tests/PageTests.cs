@@ -5,9 +5,6 @@ public class PageTests : SiteTest
 {
     public PageTests(SiteFixture site) : base(site) { }
 
-    static string Var(XElement vxml, string name) =>
-        vxml.Elements("var").Single(v => (string)v.Attribute("name") == name).Attribute("expr")?.Value;
-
     static XElement Named(XElement vxml, string name) =>
         vxml.Descendants().Single(e => (string)e.Attribute("name") == name);
 

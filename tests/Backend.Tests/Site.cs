@@ -68,6 +68,9 @@ public abstract class SiteTest
 
     protected XElement Vxml(string page) => XElement.Parse(Get(page));
 
+    protected static string Var(XElement vxml, string name) =>
+        (string)vxml.Descendants("var").Single(v => (string)v.Attribute("name") == name).Attribute("expr");
+
     // An upload as the VoiceXML browser sends it: the recording as the file msg, beside the form's fields.
     protected HttpResponseMessage Upload(string page, params (string Name, string Value)[] fields)
     {

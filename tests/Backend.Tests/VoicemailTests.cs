@@ -12,9 +12,6 @@ public class VoicemailTests : SiteTest
     string Leave(string box, string caller) =>
         Text(Upload("SaveVmail.aspx", ("CallerNum", caller), ("CallerName", "Caller " + caller), ("VMBox", box), ("msg_duration", "7")));
 
-    static string Var(XElement vxml, string name) =>
-        (string)vxml.Descendants("var").Single(v => (string)v.Attribute("name") == name).Attribute("expr");
-
     // Box 100 holds three new messages, from 201 (oldest), 202 and 203 (newest).
     void ThreeMessagesIn100()
     {

@@ -32,7 +32,7 @@ public partial class SaveVmail : System.Web.UI.Page
                     TCX.Configuration.PhoneSystem.Root.GetDNByNumber(boxno).Number));
 				Directory.CreateDirectory(extvmpath);
 				string now =String.Format("{0:yyyy}{0:MM}{0:dd}{0:HH}{0:mm}{0:ss}",DateTime.UtcNow); 
-				string filename="vmail_"+callerID+"_"+boxno+"_"+now;
+				string filename="vmail_"+Path.GetFileName(callerID)+"_"+boxno+"_"+now;
 				HttpPostedFile mf = Request.Files.Get("msg");
 				mf.SaveAs(Path.Combine(extvmpath, filename + ".wav"));
 

@@ -34,6 +34,8 @@ public class VoicemailTests : SiteTest
         var file = xml.Element("FILE");
         Assert.Equal(("301", "Caller 301", "7", "0"), ((string)file.Attribute("CALLER"), (string)file.Attribute("CALLER_NAME"), (string)file.Attribute("DURATION"), (string)xml.Element("FLAGS")));
         Assert.True(File.Exists(Boxes + "103/" + file.Value));
+        Assert.Contains("MSGSVD", Leave("103", "ext/302"));
+        Assert.Single(Directory.GetFiles(Boxes + "103", "vmail_302_103_*.wav"));
 
         var failed = XElement.Parse(Leave("555", "301"));
         Assert.Equal("GetPrompt.aspx?id=MSGSAVFAIL", (string)failed.Descendants("audio").Single().Attribute("src"));

@@ -31,7 +31,7 @@ public class PbxAPI: System.Web.UI.Page {
                 output=Utils.UpdateExt(Context.Request.UserHostAddress,Request.Params);
                 break;
             default:
-                output="Function "+func+" is not supported";
+                output="Function "+HttpUtility.HtmlEncode(func)+" is not supported";
                 break;
         }
         Response.Output.Write(output);

@@ -296,7 +296,7 @@ public partial class _Default : System.Web.UI.Page
 				switch (n.Attributes["name"].Value)
 				{
 					case "from":
-						n.Attributes["expr"].Value="'"+from+"'";
+						n.Attributes["expr"].Value="'"+HttpUtility.JavaScriptStringEncode(from)+"'";
 						break;
 					case "from_cname":
 						if ( fromname != null && fromname != "")
@@ -305,13 +305,13 @@ public partial class _Default : System.Web.UI.Page
 							n.Attributes["expr"].Value="''";
 						break;
 					case "to":
-						n.Attributes["expr"].Value="'"+to+"'";
+						n.Attributes["expr"].Value="'"+HttpUtility.JavaScriptStringEncode(to)+"'";
 						break;
 					case "menu":
-						n.Attributes["expr"].Value="'"+menu+"'";
+						n.Attributes["expr"].Value="'"+HttpUtility.JavaScriptStringEncode(menu)+"'";
 						break;
 					case "isid":
-						n.Attributes["expr"].Value="'"+isid+"'";
+						n.Attributes["expr"].Value="'"+HttpUtility.JavaScriptStringEncode(isid)+"'";
 						break;		
 					case "ivr_menu_type":
 						n.Attributes["expr"].Value="'"+ivr_menu_type+"'";
@@ -320,10 +320,10 @@ public partial class _Default : System.Web.UI.Page
 						n.Attributes["expr"].Value="'"+from_type+"'";
 						break;
 					case "ec_prompt":
-						n.Attributes["expr"].Value="'"+ec_prompt+"'";
+						n.Attributes["expr"].Value="'"+HttpUtility.JavaScriptStringEncode(ec_prompt)+"'";
 						break;
 					case "caller_name_audio":
-						n.Attributes["expr"].Value="'"+ System.IO.Path.GetFileName(caller_name_audio) +"'";
+						n.Attributes["expr"].Value="'"+ HttpUtility.JavaScriptStringEncode(System.IO.Path.GetFileName(caller_name_audio)) +"'";
 						break;
 					case "dr_link":
 						if (dr_link != null)

@@ -26,6 +26,7 @@ public class PageTests : SiteTest
         var ivr = Vxml("default.aspx?IVRHandlerFROM=101&IVRHandlerTO=800&IVRHandlerMENU=800");
         Assert.Equal("'dr_menu'", Var(ivr, "ivr_menu_type"));
         Assert.Equal("''", Var(ivr, "ext_pin"));
+        Assert.Equal(@"'it\u0027s'", Var(Vxml("default.aspx?IVRHandlerMENU=it's"), "menu"));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public class SaveAudio : System.Web.UI.Page {
             save = true;
         }
 
-        if (!fileName.ToLowerInvariant().StartsWith(validDirName)) {
+        if (!fileName.ToLowerInvariant().StartsWith(validDirName + Path.DirectorySeparatorChar)) {
             Response.StatusCode = 403;
             Response.Flush();
             Response.End();

@@ -27,7 +27,7 @@ public class SaveRecording : System.Web.UI.Page {
         string fullPath;
 		try {
             fullPath = Path.GetFullPath(Path.Combine(basePath, folder));
-            if (!fullPath.ToLowerInvariant().StartsWith(validDirName)) {
+            if (!(fullPath.ToLowerInvariant() + Path.DirectorySeparatorChar).StartsWith(validDirName + Path.DirectorySeparatorChar)) {
                 Response.StatusCode = 403;
                 Response.Flush();
                 Response.End();

@@ -123,6 +123,7 @@ public class VoicemailTests : SiteTest
         Assert.Equal("1", Var(saved, "saved"));
         Assert.True(File.Exists(SiteFixture.Data + "Ivr/Voicemail/Prompts/intro.wav"));
         Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/../../../../tmp/x.wav").StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/../../IvrX/x.wav").StatusCode);
 
         Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/Data/100/savevmgreeting.wav");
         Assert.Equal("x-path:" + VmData + "100/savevmgreeting.wav", Get("vmail.aspx?func=vm_greeting_msg&ext=100"));
@@ -138,6 +139,7 @@ public class VoicemailTests : SiteTest
         Upload("SaveRecording.aspx?fname=rec.wav&folder=Data/103");
         Assert.True(File.Exists(VmData + "103/rec.wav"));
         Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveRecording.aspx?fname=rec.wav&folder=../../x").StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveRecording.aspx?fname=rec.wav&folder=../../IvrX").StatusCode);
     }
 
     [Fact]

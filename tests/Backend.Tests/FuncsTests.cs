@@ -41,10 +41,15 @@ public class FuncsTests : SiteTest
     [Fact]
     public void UnlockExtUnlocksAPinProtectedExtension()
     {
-        Assert.Equal("GetPrompt.aspx?id=ACCDND", (string)Func("unlock_ext&unlock_ext=103&unlocking_by=100&pin=9999").Descendants("audio").Single().Attribute("src"));
-        Assert.Equal("GetPrompt.aspx?id=ACCESS_OK_PINPROTECT", (string)Func("unlock_ext&unlock_ext=103&unlocking_by=100&pin=1234").Descendants("audio").Single().Attribute("src"));
+        string Unlock(string by, string pin) => Audio(Func($"unlock_ext&unlock_ext=103&unlocking_by={by}&pin={pin}")).Single();
+        Assert.Equal("GetPrompt.aspx?id=ACCDND", Unlock("100", "9999"));
+        Assert.Equal("GetPrompt.aspx?id=ACCESS_OK_PINPROTECT", Unlock("100", "1234"));
         var till = long.Parse(Extension("103").Elements("Property").Single(p => (string)p.Attribute("Name") == "PINPROTECTEDUNLOCKEDTILLDATETIME").Attribute("Value").Value);
         Assert.InRange(DateTime.FromFileTimeUtc(till), DateTime.UtcNow.AddSeconds(250), DateTime.UtcNow.AddSeconds(300));
+
+        for (int i = 0; i < 3; i++)
+            Unlock("101", "0000");
+        Assert.Equal("GetPrompt.aspx?id=ACCDND", Unlock("101", "1111"));
     }
 
     [Fact]
@@ -79,6 +84,11 @@ public class FuncsTests : SiteTest
         Assert.Equal("Successful make call from 100 to 556", Func("make_call&from=100&to=556&pin=1234").Element("form").Element("log").Value);
         Assert.Contains("PBXConnection.MakeCall from 100 to 556", Site.Log);
         Assert.DoesNotContain("to 555", Site.Log);
+
+        for (int i = 0; i < 3; i++)
+            Func("make_call&from=101&to=557&pin=0");
+        Func("make_call&from=101&to=557&pin=1111");
+        Assert.DoesNotContain("to 557", Site.Log);
     }
 
     [Fact]

@@ -929,8 +929,9 @@ public partial class Funcs : System.Web.UI.Page
         Extension ulb_ext = PhoneSystem.Root.GetDNByNumber(unlocking_by) as Extension;
         string pin = Request.Params.Get("pin");
 
+        bool is_abuse = ulb_ext != null && Utils.IsLoginAbused(unlocking_by);
         string res;
-        if (unlock_ext != null && ulb_ext != null && ulb_ext.VMPIN == pin)
+        if (unlock_ext != null && ulb_ext != null && !is_abuse && ulb_ext.VMPIN == pin)
         {
             DNProperty prop = unlock_ext.GetPropertyByName("PINPROTECTED");
             if (prop != null && prop.Value == "1")
@@ -972,7 +973,11 @@ public partial class Funcs : System.Web.UI.Page
                 res = "ACCESS_OK_PINPROTECT"; // already unlocked, all outbound calls are allowed
         }
         else
+        {
+            if (ulb_ext != null && !is_abuse && ulb_ext.VMPIN != pin)
+                Utils.FailedLoginAttempt(unlocking_by);
             res = "ACCDND";
+        }
 
         XmlNode blk = form.OwnerDocument.CreateElement("block");
         form.AppendChild(blk);
@@ -1780,8 +1785,11 @@ public partial class Funcs : System.Web.UI.Page
                 return;              
             }
 
-            if (pin == null || (d as Extension).VMPIN != pin)
+            bool is_abuse = Utils.IsLoginAbused(ext);
+            if (is_abuse || pin == null || (d as Extension).VMPIN != pin)
             {
+                if (!is_abuse)
+                    Utils.FailedLoginAttempt(ext);
                 x.InnerText = "Authorization failed! PIN doesn't match";
                 return;
             }

@@ -110,7 +110,7 @@ public class CBN : System.Web.UI.Page {
 			var=doc.SelectSingleNode("/vxml/var[@name='dn_fwd']");
 			CbnUser user=users.GetValue(0) as CbnUser;
 			var.Attributes["expr"].Value=user.sDN;
-		} else if (users.Length < 10) { //broken for 10 users
+		} else { //one digit to choose with: the first ten users are offered
 			
 			block.FirstChild.Attributes["next"].Value="#frmChoose";
 
@@ -124,7 +124,7 @@ public class CBN : System.Web.UI.Page {
             XmlNode prevNode = null;
             string numbs="";
 			
-			for(int i=0;i<users.Length;i++) {
+			for(int i=0;i<users.Length && i<10;i++) {
                 numbs += i.ToString() + "|";
                 
                 audio = doc.CreateElement("audio");

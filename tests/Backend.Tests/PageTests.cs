@@ -96,6 +96,11 @@ public class PageTests : SiteTest
             field.Element("filled").Elements("if").Skip(1).Select(i => i.Attribute("cond").Value + " " + i.Element("assign").Attribute("expr").Value));
         Assert.Contains("/usr/share/BRIVOLIA/Data/Ivr/Voicemail/Data/102/self_id_prompt.wav", field.Element("prompt").Elements("audio").Select(a => (string)a.Attribute("src")));
         Assert.Equal("GetPrompt.aspx?id=EMPTYMSG", (string)field.Element("prompt").Elements("audio").Last().Attribute("src"));
+
+        for (int n = 110; n <= 120; n++) // eleven Wa... names
+            Upload($"SaveRecording.aspx?fname=self_id_prompt.wav&folder=Data/{n}");
+        var eleven = Vxml("CallByName.aspx?input=92");
+        Assert.Equal(("#frmChoose", "0|1|2|3|4|5|6|7|8|9|#"), (Next(eleven), Named(eleven, "fldChoose").Element("grammar").Value));
     }
 
     [Fact]

@@ -34,7 +34,7 @@ class CbnUser {
             {
                 name=Path.Combine(basePath,dn.Number,"self_id_prompt.wav");
                 if(File.Exists(name)) {
-                    addr.Add(new CbnUser(name,((DN)dn).Number));
+                    addr.Add(new CbnUser(name,dn.Number));
                 }
             }
         }

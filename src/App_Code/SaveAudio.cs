@@ -70,7 +70,7 @@ public class SaveAudio : System.Web.UI.Page {
                 	try
                 	{
                 		var extData = TCX.Configuration.PhoneSystem.Root.GetDNByNumber(ext) as TCX.Configuration.Extension;
-                		var grtns = new GenericUtilsNet.ExtensionGreetings((object)extData as TCX.Configuration.Extension);
+                		var grtns = new GenericUtilsNet.ExtensionGreetings(extData);
                 		grtns.GetGreeting(GenericUtilsNet.ProfileType.DefaultAvailable).FileName = "savevmgreeting.wav";
                 		grtns.Save();
                 	}

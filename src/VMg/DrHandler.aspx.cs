@@ -80,7 +80,7 @@ public partial class DrHandler : System.Web.UI.Page
 		// generate digit grammar
 		string digits="";
 		Parameter dialDigits = PhoneSystem.Root.GetParameterByName("IVR_DIRECT_DIALING_GRAMMAR");
-		DNProperty digitProp = ((DN)ivr).GetPropertyByName("DIRECT_DIALING_GRAMMAR");
+		DNProperty digitProp = ivr.GetPropertyByName("DIRECT_DIALING_GRAMMAR");
 		if (digitProp!=null && !string.IsNullOrEmpty(digitProp.Value)) 
 			digits = digitProp.Value;
 		else if (dialDigits != null && !string.IsNullOrEmpty(dialDigits.Value))
@@ -95,7 +95,7 @@ public partial class DrHandler : System.Web.UI.Page
 
 			XmlNode actionBlock=outDoc.SelectSingleNode("/vxml/form/block[@name='Action_"+f.Number+"']");
 
-			IVRForwardType fwdt =  (IVRForwardType)f.ForwardType;
+			IVRForwardType fwdt =  f.ForwardType;
 			string dn = f.ForwardDN == null ? "endcall" : f.ForwardDN.Number;
 			if (f.ForwardDN != null && f.ForwardDN is IVR && (f.ForwardDN as IVR).UseMSExchange)
 				fwdt = IVRForwardType.IVRF_TO_EXT;

@@ -271,7 +271,7 @@ public partial class _Default : System.Web.UI.Page
 					}
 
 					calc_ext_playcid = (ext.VMPlayCallerID ? "1":"0");
-					calc_ext_playdt = ((int)ext.VMPlayMsgDateTime).ToString();
+					calc_ext_playdt = ext.VMPlayMsgDateTime.ToString();
 					
 				}
 			}

@@ -96,7 +96,7 @@ public partial class Funcs : System.Web.UI.Page
                 string pass = ext.VMPIN;
                 vm_enabled = ext.VMEnabled;
                 playcid = ext.VMPlayCallerID;
-                playdt = (Int32)(ext.VMPlayMsgDateTime);
+                playdt = ext.VMPlayMsgDateTime;
                 if (!vm_enabled)
                 {
                     // voice mail is disabled
@@ -741,10 +741,10 @@ public partial class Funcs : System.Web.UI.Page
             XmlDocument xd = new XmlDocument();
             xd.Load(vi.xml_file);
             xd.SelectSingleNode("/VOICEMSG/FLAGS").InnerText = "0";
-            XmlNode xthis = xd.CreateElement("FORWARDED");
-            ((XmlElement)xthis).SetAttribute("BY", curext);
-            ((XmlElement)xthis).SetAttribute("TO", fwdext);
-            ((XmlElement)xthis).SetAttribute("AT", string.Format("{0:yyyyMMddHHmmss.ff}", DateTime.Now));
+            XmlElement xthis = xd.CreateElement("FORWARDED");
+            xthis.SetAttribute("BY", curext);
+            xthis.SetAttribute("TO", fwdext);
+            xthis.SetAttribute("AT", string.Format("{0:yyyyMMddHHmmss.ff}", DateTime.Now));
 
             XmlNode xprev = xd.SelectSingleNode("/VOICEMSG/FORWARDED");
             XmlNode xmsg = xd.SelectSingleNode("/VOICEMSG");

@@ -38,8 +38,6 @@ public class ResponseOrder
 
     public string GetOrder(string responseName)
     {
-        string result = "";
-        result = mResponses[responseName];
-        return result;
+        return mResponses[responseName];
     }
 }

@@ -40,8 +40,6 @@ public partial class DrHandler : System.Web.UI.Page
 
 		IVR ivr = dnIvr as IVR;
 
-        int timeout = ivr.Timeout;
-
 		string cllen = TCX.Configuration.PhoneSystem.Root.GetParameterByName("ENL").Value;
 		XmlNode dnlenAttr = outDoc.SelectSingleNode("/vxml/var[@name='dn_len']");
 		Utils.AddAttr(dnlenAttr, "expr", cllen);

@@ -93,7 +93,6 @@ public partial class Funcs : System.Web.UI.Page
             if (d != null && d is Extension)
             {
                 Extension ext = (d as Extension);
-                string pass = ext.VMPIN;
                 vm_enabled = ext.VMEnabled;
                 playcid = ext.VMPlayCallerID;
                 playdt = ext.VMPlayMsgDateTime;
@@ -184,9 +183,7 @@ public partial class Funcs : System.Web.UI.Page
             if (day.Day == now.Day && day.Month == now.Month && (day.IsRecurrent || day.Year == now.Year))
             {
                 // we need to use this holiday prompt
-                string foldername = null;
-
-                foldername = day.HolidayPrompt;
+                string foldername = day.HolidayPrompt;
                 if (string.IsNullOrEmpty(foldername))
                 {
                     try
@@ -1085,9 +1082,7 @@ public partial class Funcs : System.Web.UI.Page
                 PromptSet set = Utils.GetPromptSet();
                 
                 string basePath = Path.Combine(Utils.AppDataPath, "Data", "Ivr", "Prompts");                
-                string path = basePath;
-                path = Path.Combine(Path.Combine(path, "Sets"), set.Folder);
-                path = Path.Combine(path, "ResponseOrdering.xml");                
+                string path = Path.Combine(basePath, "Sets", set.Folder, "ResponseOrdering.xml");
                 if (!ResponseOrder.Inst.Load(path))
                 {
                     ResponseOrder.Inst.Load(Path.Combine(basePath, "ResponseOrdering.xml")); // loading basic translations

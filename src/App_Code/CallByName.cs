@@ -27,20 +27,20 @@ class CbnUser {
 
 		string basePath=Utils.GetVoicemailPath();
 		basePath=Path.Combine(basePath, "Data");
-		ArrayList addr=new ArrayList();
+		ArrayList users=new ArrayList();
         string name;
 		foreach(Extension dn in dns) {
             if (Matches(dn.LastName.ToLowerInvariant(), mask))
             {
                 name=Path.Combine(basePath,dn.Number,"self_id_prompt.wav");
                 if(File.Exists(name)) {
-                    addr.Add(new CbnUser(name,dn.Number));
+                    users.Add(new CbnUser(name,dn.Number));
                 }
             }
         }
 
-		CbnUser[] res=new CbnUser[addr.Count];
-		addr.CopyTo(res);
+		CbnUser[] res=new CbnUser[users.Count];
+		users.CopyTo(res);
 		return res;
 	
 	}

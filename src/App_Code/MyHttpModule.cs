@@ -16,9 +16,9 @@ namespace _dalvaTra
 
         void onBeginRequest(object source, System.EventArgs e)
         {
-            HttpApplication context = (HttpApplication)source;
+            HttpApplication app = (HttpApplication)source;
 
-            HttpContext ctx = context.Context;
+            HttpContext ctx = app.Context;
             System.Console.WriteLine("Req: {0}", ctx.Request.Url.PathAndQuery);
         }
     }

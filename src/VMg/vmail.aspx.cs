@@ -183,20 +183,20 @@ public partial class Funcs : System.Web.UI.Page
             if (day.Day == now.Day && day.Month == now.Month && (day.IsRecurrent || day.Year == now.Year))
             {
                 // we need to use this holiday prompt
-                string foldername = day.HolidayPrompt;
-                if (string.IsNullOrEmpty(foldername))
+                string holidayPrompt = day.HolidayPrompt;
+                if (string.IsNullOrEmpty(holidayPrompt))
                 {
                     try
                     {
-                        foldername = PhoneSystem.Root.GetParameterByName("DEFAULTHOLIDAYPROMPT").Value;
+                        holidayPrompt = PhoneSystem.Root.GetParameterByName("DEFAULTHOLIDAYPROMPT").Value;
                     }
                     catch
                     {
-                        foldername = null;
+                        holidayPrompt = null;
                     }
                 }
 
-                return foldername;
+                return holidayPrompt;
             }
         }
 
@@ -240,29 +240,29 @@ public partial class Funcs : System.Web.UI.Page
 
         // prepare the list of messages
         string vmail_folder = Path.Combine(Utils.GetVoicemailPath(), "Extensions");
-        string[] ja;
+        string[] xmlFiles;
 
         try
         {
-            ja = Directory.GetFiles(Path.Combine(vmail_folder, ext), "*.xml");
+            xmlFiles = Directory.GetFiles(Path.Combine(vmail_folder, ext), "*.xml");
         }
         catch (Exception)
         {
-            ja = new string[] { };
+            xmlFiles = new string[] { };
         }
 
         int newcnt = 0;
         int oldcnt = 0;
 
-        SortedList s = new SortedList(ja.Length);
+        SortedList s = new SortedList(xmlFiles.Length);
 
-        foreach (string i in ja)
+        foreach (string xmlFile in xmlFiles)
         {
             try
             {
                 XmlDocument xd = new XmlDocument();
-                xd.Load(i);
-                FuncsNS.VMInfo vi = new FuncsNS.VMInfo(xd, i);
+                xd.Load(xmlFile);
+                FuncsNS.VMInfo vi = new FuncsNS.VMInfo(xd, xmlFile);
                 s.Add(vi, vi.isRead);
                 if (vi.isRead)
                     ++oldcnt;

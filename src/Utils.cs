@@ -90,44 +90,50 @@ public static class Utils
 
     public static bool IsLoginAbused(string ext)
     {
-        TStamps h;
-        if (!mPinAbuse.TryGetValue(ext, out h))
-            return false;
-        for (int i = 0; i < h.entries.Length; i++)
+        lock (mPinAbuse)
         {
-            DateTime dt = h.entries[i];
-            if (dt.Ticks != 0)
-            {
-                if ((DateTime.Now - dt).Minutes > 1)
-                {
-                    mPinAbuse[ext].entries[i] = dt.AddTicks(-dt.Ticks);
-                }
-            }
-            if (mPinAbuse[ext].entries[i].Ticks == 0)
+            TStamps h;
+            if (!mPinAbuse.TryGetValue(ext, out h))
                 return false;
+            for (int i = 0; i < h.entries.Length; i++)
+            {
+                DateTime dt = h.entries[i];
+                if (dt.Ticks != 0)
+                {
+                    if ((DateTime.Now - dt).TotalMinutes >= 2)
+                    {
+                        mPinAbuse[ext].entries[i] = dt.AddTicks(-dt.Ticks);
+                    }
+                }
+                if (mPinAbuse[ext].entries[i].Ticks == 0)
+                    return false;
+            }
+            return true;
         }
-        return true;
     }
 
     public static void FailedLoginAttempt(string ext)
     {
-        TStamps h;
-        if (!mPinAbuse.TryGetValue(ext, out h))
-            h = mPinAbuse[ext] = new TStamps(3);
-        for (int i = 0; i < h.entries.Length; i++)
+        lock (mPinAbuse)
         {
-            DateTime dt = h.entries[i];
-            if (dt.Ticks != 0)
+            TStamps h;
+            if (!mPinAbuse.TryGetValue(ext, out h))
+                h = mPinAbuse[ext] = new TStamps(3);
+            for (int i = 0; i < h.entries.Length; i++)
             {
-                if ((DateTime.Now - dt).Minutes > 1)
+                DateTime dt = h.entries[i];
+                if (dt.Ticks != 0)
                 {
-                    dt = dt.AddTicks(-dt.Ticks);
+                    if ((DateTime.Now - dt).TotalMinutes >= 2)
+                    {
+                        dt = dt.AddTicks(-dt.Ticks);
+                    }
                 }
-            }
-            if (dt.Ticks == 0)
-            {
-                mPinAbuse[ext].entries[i] = dt.AddTicks(DateTime.Now.Ticks);
-                return;
+                if (dt.Ticks == 0)
+                {
+                    mPinAbuse[ext].entries[i] = dt.AddTicks(DateTime.Now.Ticks);
+                    return;
+                }
             }
         }
     }

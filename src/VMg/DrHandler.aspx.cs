@@ -102,7 +102,7 @@ public partial class DrHandler : System.Web.UI.Page
 
 		XmlNode timeoutForwardAction=outDoc.SelectSingleNode("/vxml/form/block[@name='timed_out']");
 		bool useExch = ivr.TimeoutForwardDN != null && ivr.TimeoutForwardDN is IVR && (ivr.TimeoutForwardDN as IVR).UseMSExchange;
-		EditActionBlock(ivr.TimeoutForwardDN==null ? "EndCall" : ivr.TimeoutForwardDN.Number, useExch ? IVRForwardType.IVRF_TO_EXT : ivr.TimeoutForwardType, timeoutForwardAction);
+		EditActionBlock(ivr.TimeoutForwardDN==null ? "endcall" : ivr.TimeoutForwardDN.Number, useExch ? IVRForwardType.IVRF_TO_EXT : ivr.TimeoutForwardType, timeoutForwardAction);
 
 		// block for timeout grammar
 		XmlNode rootGrammar=outDoc.SelectSingleNode("/vxml/form/field/grammar");

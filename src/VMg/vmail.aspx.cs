@@ -539,7 +539,8 @@ public partial class Funcs : System.Web.UI.Page
                 if (xn == null)
                 {
                     xn = xd.CreateElement("FLAGS");
-                    xd.FirstChild.AppendChild(xn);
+                    xn.InnerText = "0";
+                    xd.DocumentElement.AppendChild(xn);
                 }
                 int msg_flags = int.Parse(xn.InnerText);
                 msg_flags |= 1; // listened

@@ -24,6 +24,15 @@ public class VoicemailTests : SiteTest
         }
     }
 
+    // A message file as written without its FLAGS element.
+    static void DropFlags(string caller)
+    {
+        var file = Directory.GetFiles(Boxes + "100", $"vmail_{caller}_*.xml").Single();
+        var xml = XElement.Load(file);
+        xml.Element("FLAGS").Remove();
+        xml.Save(file);
+    }
+
     XElement Info(string action, string fwdext = "") => Vxml($"vmail.aspx?func=vm_info&ext_num=100&action={action}&fwdext={fwdext}");
 
     [Fact]
@@ -70,7 +79,9 @@ public class VoicemailTests : SiteTest
         Assert.Equal("1", (string)xml.Element("FLAGS"));
         Assert.NotNull(xml.Element("HEARD"));
 
+        DropFlags("202");
         Assert.Equal("'202'", Var(Info("next"), "caller"));
+        Assert.Equal("1", (string)XElement.Load(Directory.GetFiles(Boxes + "100", "vmail_202_*.xml").Single()).Element("FLAGS"));
         Assert.Equal("'201'", Var(Info("next"), "caller"));
         Assert.EndsWith("endofmsgs.wav'", Var(Info("next"), "file"));
     }

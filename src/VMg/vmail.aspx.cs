@@ -734,7 +734,6 @@ public partial class Funcs : System.Web.UI.Page
             Utils.makeFolder(Path.GetDirectoryName(newxml));
             string newwav = Path.Combine(path, vi.wav_file);
             newwav = newwav.Replace(Path.DirectorySeparatorChar + curext + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar + fwdext + Path.DirectorySeparatorChar);
-            File.Copy(Path.Combine(path, vi.wav_file), newwav);
 
             XmlDocument xd = new XmlDocument();
             xd.Load(vi.xml_file);
@@ -754,9 +753,9 @@ public partial class Funcs : System.Web.UI.Page
             }
 
             xd.SelectSingleNode("/VOICEMSG").AppendChild(xthis);
-            StreamWriter w = new StreamWriter(newxml, false);
-            xd.Save(w);
-            w.Close();
+            File.Copy(Path.Combine(path, vi.wav_file), newwav);
+            using (StreamWriter w = new StreamWriter(newxml, false))
+                xd.Save(w);
 
         }
         catch (Exception)

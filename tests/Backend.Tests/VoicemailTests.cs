@@ -103,6 +103,10 @@ public class VoicemailTests : SiteTest
             Directory.Delete(Boxes + "102", true);
         Get("vmail.aspx?func=enter_vm&ext=100");
         Info("first");
+        DropFlags("203");
+        Info("fwd", "102");
+        Assert.Empty(Directory.GetFiles(Boxes + "102"));
+        Info("first");
 
         Assert.EndsWith("msgfwded.wav'", Var(Info("fwd", "102"), "file"));
         var copy = XElement.Load(Directory.GetFiles(Boxes + "102", "vmail_203_*.xml").Single());

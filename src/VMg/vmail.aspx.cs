@@ -1011,6 +1011,10 @@ public partial class Funcs : System.Web.UI.Page
         }
         catch (Exception)
         {
+            XmlNode blk = form.OwnerDocument.CreateElement("block");
+            form.AppendChild(blk);
+            AddAudio(blk, "OPFAIL");
+            blk.AppendChild(form.OwnerDocument.CreateElement("return"));
         }
     }
 
@@ -1050,6 +1054,10 @@ public partial class Funcs : System.Web.UI.Page
         }
         catch (Exception)
         {
+            XmlNode blk = form.OwnerDocument.CreateElement("block");
+            form.AppendChild(blk);
+            AddAudio(blk, "OPFAIL");
+            blk.AppendChild(form.OwnerDocument.CreateElement("return"));
         }
     }
 

@@ -146,6 +146,7 @@ public class VoicemailTests : SiteTest
         Assert.Equal(new[] { "GetPrompt.aspx?id=STDMSGRST" }, Vxml("vmail.aspx?func=restore_grt&ext=100").Descendants("audio").Select(a => (string)a.Attribute("src")));
         Assert.False(File.Exists(VmData + "100/savevmgreeting.wav"));
         Assert.EndsWith("recyamsg.wav", Get("vmail.aspx?func=vm_greeting_msg&ext=100"));
+        Assert.Equal(new[] { "opfail.wav" }, Audio(Vxml("vmail.aspx?func=restore_grt")));
     }
 
     [Fact]
@@ -165,6 +166,7 @@ public class VoicemailTests : SiteTest
         Get("vmail.aspx?func=remove_selfid&ext=103");
         Assert.False(File.Exists(VmData + "103/self_id_prompt.wav"));
         Assert.Equal("x-path:" + SiteFixture.Data + "Ivr/Prompts/empty.wav", Get("vmail.aspx?func=self_id_msg&ext=103"));
+        Assert.Equal(new[] { "opfail.wav" }, Audio(Vxml("vmail.aspx?func=remove_selfid")));
     }
 
     [Fact]

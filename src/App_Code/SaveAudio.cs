@@ -40,7 +40,7 @@ public class SaveAudio : System.Web.UI.Page {
         }
         
         HttpPostedFile msg=Request.Files.Get("msg");
-        while(msg.InputStream.Length<msg.ContentLength) {
+        while(msg!=null && msg.InputStream.Length<msg.ContentLength) {
             Response.Flush();
         }
 
@@ -76,6 +76,7 @@ public class SaveAudio : System.Web.UI.Page {
                 	}
                 	catch
                 	{
+                		varRes.Attributes["expr"].Value="0";
                 	}
                 }
                 

@@ -139,6 +139,8 @@ public class VoicemailTests : SiteTest
         Assert.True(File.Exists(SiteFixture.Data + "Ivr/Voicemail/Prompts/intro.wav"));
         Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/../../../../tmp/x.wav").StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/../../IvrX/x.wav").StatusCode);
+        Assert.Equal("0", Var(Vxml("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/Prompts/none.wav"), "saved"));
+        Assert.Equal("0", Var(XElement.Parse(Text(Upload("SaveAudio.aspx?ext=555&file=/Ivr/Voicemail/Data/555/savevmgreeting.wav"))), "saved"));
 
         Upload("SaveAudio.aspx?ext=100&file=/Ivr/Voicemail/Data/100/savevmgreeting.wav");
         Assert.Equal("x-path:" + VmData + "100/savevmgreeting.wav", Get("vmail.aspx?func=vm_greeting_msg&ext=100"));

@@ -35,7 +35,7 @@ public class PbxAPI: System.Web.UI.Page {
                 break;
         }
         Response.Output.Write(output);
-        Response.AddHeader("Content-Length",output.Length.ToString());
+        Response.AddHeader("Content-Length",Response.ContentEncoding.GetByteCount(output).ToString());
         Response.AddHeader("Connection","close");
         Response.Flush();
     }

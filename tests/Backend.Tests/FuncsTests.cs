@@ -121,6 +121,7 @@ public class FuncsTests : SiteTest
         Assert.Equal("MakeCall failed. No License file found.", Get("PbxAPI.aspx?func=make_call&from=100&to=102&pin=auth100"));
         Assert.Equal("UpdateExt failed. No License file found.", Get("PbxAPI.aspx?func=upd_ext&extnum=100&pwd=webpass&disable=1"));
         Assert.Equal("Function X&amp;Y is not supported", Get("PbxAPI.aspx?func=X%26Y"));
+        Assert.Equal("Function \u20ac is not supported", Get("PbxAPI.aspx?func=\u20ac"));
     }
 
     [Fact]
